@@ -555,12 +555,9 @@ public abstract class FastController<TRequest, TResponse> : IEndpoint, IEndpoint
                 mediaType = new OpenApiMediaType
                 {
                     Schema = mediaTypeValue.Schema,
-                    ItemSchema = mediaTypeValue.ItemSchema,
                     Example = mediaTypeValue.Example,
                     Examples = mediaTypeValue.Examples,
                     Encoding = mediaTypeValue.Encoding,
-                    ItemEncoding = mediaTypeValue.ItemEncoding,
-                    PrefixEncoding = mediaTypeValue.PrefixEncoding,
                     Extensions = mediaTypeValue.Extensions
                 };
             }
