@@ -61,6 +61,7 @@ public sealed class GetItem : FastControllerWithFields<GetItemRequest, Item>
     private readonly ItemStore _store;
 
     public GetItem(ItemStore store) => _store = store;
+
     public override void Configure()
     {
         Get("items/{id}");
@@ -93,6 +94,7 @@ public sealed class ListItems : FastController<ListItemsRequest, Item[]>
     private readonly ItemStore _store;
 
     public ListItems(ItemStore store) => _store = store;
+
     public override void Configure() => Get("items");
 
     public override Task<IResult> HandleAsync(ListItemsRequest req, CancellationToken ct) =>
@@ -111,6 +113,7 @@ public sealed class CreateItem : FastController<CreateItemRequest, Item>
     private readonly ItemStore _store;
 
     public CreateItem(ItemStore store) => _store = store;
+
     public override void Configure()
     {
         Post("items");
@@ -135,6 +138,7 @@ public sealed class DeleteItem : FastController<DeleteItemRequest>
     private readonly ItemStore _store;
 
     public DeleteItem(ItemStore store) => _store = store;
+
     public override void Configure()
     {
         Delete("items/{id}");
@@ -150,6 +154,7 @@ public sealed class GetStatus : FastControllerWithoutRequest<Status>
     private readonly ItemStore _store;
 
     public GetStatus(ItemStore store) => _store = store;
+
     public override void Configure()
     {
         Get("status");

@@ -145,7 +145,6 @@ public sealed class Problems : FastController<ProblemRequest>
         "error" => ThrowError("boom", StatusCodes.Status409Conflict),
         "unknown-code" => ThrowError("odd", 299),
         "not-found" => NotFoundProblem("no item"),
-        "forbidden" => ForbiddenProblem("not yours"),
         "validation" => ValidationProblem(new Dictionary<string, string[]> { ["name"] = ["required"] }),
         "file" => Ok("a,b", "text/csv", "items.csv"),
         "accepted" => Respond(StatusCodes.Status202Accepted, "queued"),
@@ -167,11 +166,11 @@ public sealed class Touch : FastController
     public override Task<IResult> HandleAsync(CancellationToken ct) => Task.FromResult(NoContent());
 }
 
-public sealed class Whoami : FastControllerWithoutRequest<string>
+public sealed class SignedInOnly : FastController
 {
     public override void Configure() => Get("secure/default");
 
-    public override Task<IResult> HandleAsync(CancellationToken ct) => Task.FromResult(Ok(HttpContext.User.Identity!.Name ?? "?"));
+    public override Task<IResult> HandleAsync(CancellationToken ct) => Task.FromResult(NoContent());
 }
 
 public sealed class AdminsOnly : FastController

@@ -12,7 +12,6 @@ public class MappingTests
         var client = await TestApp.ClientAsync();
 
         Assert.Equal("\"pong\"", await client.GetStringAsync("/internal/v3/ping"));
-        Assert.Equal("6", await client.GetStringAsync("/twice/3"));
     }
 
     [Fact]

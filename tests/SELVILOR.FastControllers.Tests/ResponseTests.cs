@@ -27,7 +27,6 @@ public class ResponseTests
     [InlineData("unknown-code", 299, "application/problem+json", "\"title\":\"Error\"")]
     [InlineData("not-found", 404, "application/problem+json", "\"detail\":\"no item\"")]
     [InlineData("validation", 400, "application/problem+json", "\"errors\":{\"name\":[\"required\"]}")]
-    [InlineData("file", 200, "text/csv", "a,b")]
     [InlineData("accepted", 202, "application/json; charset=utf-8", "\"queued\"")]
     [InlineData("none", 204, null, "")]
     public async Task Status_helpers_give_their_status_content_type_and_body(string kind, int status, string? contentType, string body)
@@ -48,6 +47,8 @@ public class ResponseTests
 
         var response = await client.GetAsync("/problems/file");
 
+        Assert.Equal("text/csv", response.Content.Headers.ContentType!.MediaType);
+        Assert.Equal("a,b", await response.Content.ReadAsStringAsync());
         Assert.Equal("items.csv", response.Content.Headers.ContentDisposition!.FileName);
     }
 

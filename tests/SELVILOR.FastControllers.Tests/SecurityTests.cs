@@ -13,7 +13,7 @@ public class SecurityTests
 
     [Theory]
     [InlineData("/secure/default", null, null, HttpStatusCode.Unauthorized)]
-    [InlineData("/secure/default", "", null, HttpStatusCode.OK)]
+    [InlineData("/secure/default", "", null, HttpStatusCode.NoContent)]
     [InlineData("/items/1", null, null, HttpStatusCode.OK)]
     [InlineData("/secure/roles", "root", null, HttpStatusCode.NoContent)]
     [InlineData("/secure/roles", "ops", null, HttpStatusCode.Forbidden)]
