@@ -6,7 +6,7 @@ namespace SELVILOR.FastControllers.Tests;
 
 // A consumer's endpoint classes; every test app scans this assembly and maps them all.
 
-public sealed record Detail(string? Color, int? Size);
+public sealed record Detail(string? Color, int Size);
 
 public sealed record Item(int? Id, string? Name, Detail? Detail);
 

@@ -77,5 +77,11 @@ public class OpenApiAndTestingTests
         Assert.Throws<InvalidOperationException>(() => new GetItem().GetRouteDefinition().ShouldRequireAuthorization());
         Assert.Throws<InvalidOperationException>(() => new GetItem().GetRouteDefinition().ShouldProduceValidationProblem());
         Assert.Throws<ArgumentException>(() => new EitherPolicy().GetRouteDefinition().ShouldRequireAnyOfPolicies("ops-policy", "OPS-policy"));
+
+        // Each call builds an app; one left undisposed keeps its file watchers, which run out after about 128 calls.
+        for (var i = 0; i < 200; i++)
+        {
+            new GetItem().GetRouteDefinition();
+        }
     }
 }

@@ -88,7 +88,7 @@ public class ResponseTests
 
     [Theory]
     [InlineData("name", "{\"name\":\"lamp\"}")]
-    [InlineData("id,detail.color", "{\"id\":4,\"detail\":{\"color\":\"red\"}}")]
+    [InlineData("id,detail.color", "{\"id\":4,\"detail\":{\"color\":\"red\",\"size\":0}}")]
     [InlineData("detail", "{\"detail\":{\"color\":\"red\",\"size\":3}}")]
     [InlineData("*", "{\"id\":4,\"name\":\"lamp\",\"detail\":{\"color\":\"red\",\"size\":3}}")]
     [InlineData("NAME,*", "{\"id\":4,\"name\":\"lamp\",\"detail\":{\"color\":\"red\",\"size\":3}}")]

@@ -53,10 +53,11 @@ public class SecurityTests
             },
             options => options.Scan(typeof(TestApp).Assembly)));
 
-    private static async Task<HttpStatusCode> CallWithTokenAsync(HttpClient client, string signingKey)
+    private static async Task<HttpStatusCode> CallWithTokenAsync(HttpClient client, string signingKey, DateTimeOffset? expireAt = null)
     {
         var token = JwtBearer.CreateToken(options =>
         {
+            options.ExpireAt = expireAt ?? options.ExpireAt;
             options.Issuer = "tests";
             options.Audience = "api";
             options.SigningKey = signingKey;
@@ -75,6 +76,7 @@ public class SecurityTests
 
         Assert.Equal(HttpStatusCode.NoContent, await CallWithTokenAsync(client, Key));
         Assert.Equal(HttpStatusCode.Unauthorized, await CallWithTokenAsync(client, Key + "-other"));
+        Assert.Equal(HttpStatusCode.Unauthorized, await CallWithTokenAsync(client, Key, DateTimeOffset.UtcNow.AddHours(-1)));
     }
 
     [Fact]

@@ -529,7 +529,8 @@ public abstract class FastController<TRequest, TResponse> : IEndpoint, IEndpoint
             {
                 responseValue = new OpenApiResponse
                 {
-                    Description = $"{statusCode} response"
+                    Description = $"{statusCode} response",
+                    Content = new Dictionary<string, OpenApiMediaType>()
                 };
                 operation.Responses[statusKey] = responseValue;
             }

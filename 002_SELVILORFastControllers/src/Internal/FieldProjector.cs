@@ -7,7 +7,9 @@ namespace SELVILOR.FastControllers.Internal;
 /// <summary>
 /// Applies a field selection to a value: comma-separated dotted paths, where <c>*</c> selects
 /// every member at its level. The value is serialized to a JSON tree, members that are not
-/// selected are set to null, and the tree is deserialized back to the same type.
+/// selected are set to null (a number or boolean is removed, as it may belong to a value type that
+/// cannot hold null, and comes back as its default), and the tree is deserialized back to the
+/// same type.
 /// Explicitly named members win over the <c>*</c> wildcard; <c>*</c> covers every member not
 /// named alongside it. Array items receive the wildcard selection of their parent, or the
 /// parent selection itself. Values that cannot be serialized or deserialized are returned unchanged.
@@ -62,7 +64,7 @@ internal static class FieldProjector
     }
 
     // Pruning sets members to null instead of removing them, so the round trip back to T keeps
-    // every property.
+    // every property; only numbers and booleans are removed.
     PruneNode(node, selection.Root);
 
     try
@@ -171,7 +173,7 @@ internal static class FieldProjector
         }
         else
         {
-          obj[name] = null;
+          Unselect(obj, name);
           continue;
         }
       }
@@ -189,8 +191,21 @@ internal static class FieldProjector
       else
       {
         // A dotted path selected through a scalar contributes nothing, instead of leaking the scalar.
-        obj[name] = null;
+        Unselect(obj, name);
       }
+    }
+  }
+
+  private static void Unselect(JsonObject obj, string name)
+  {
+    if(obj[name] is JsonValue value
+      && value.GetValueKind() is JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False)
+    {
+      obj.Remove(name);
+    }
+    else
+    {
+      obj[name] = null;
     }
   }
 

@@ -36,11 +36,12 @@ public static class FastControllerConfigurationTestingExtensions
     public static FastControllerRouteDefinition GetRouteDefinition(this IEndpoint endpoint)
     {
         // A new app is built on every call, so endpoints mapped by an earlier call never show up
-        // here. Only authorization services are registered.
+        // here. Only authorization services are registered. The app is disposed on return, which
+        // releases its configuration file watchers.
         var builder = WebApplication.CreateBuilder();
         builder.Services.AddAuthorization();
 
-        var app = builder.Build();
+        using var app = builder.Build();
         endpoint.MapEndpoint(app);
 
         // Takes the last RouteEndpoint across every data source, so with several mapped it checks

@@ -70,12 +70,14 @@ public static class JwtBearer
         }
 
         // notBefore is the current time, so a validator with no clock skew may reject a token used
-        // in the same instant it was made.
+        // in the same instant it was made. An expiry already past leaves notBefore out, as it must
+        // come before the expiry.
+        var now = DateTime.UtcNow;
         var token = new JwtSecurityToken(
             issuer: options.Issuer,
             audience: options.Audience,
             claims: claims,
-            notBefore: DateTime.UtcNow,
+            notBefore: now < options.ExpireAt.UtcDateTime ? now : null,
             expires: options.ExpireAt.UtcDateTime,
             signingCredentials: signingCredentials);
 
