@@ -63,7 +63,7 @@ public class McpTests
     {
         // The program's own build output, whose runtime settings name its own framework.
         var testOutput = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
-        var server = Path.Combine(testOutput.FullName, "../../../../../001_Microsoft/src/SELVILOR/FastControllers/Mcp/bin",
+        var server = Path.Combine(testOutput.FullName, "../../../../../src/SELVILOR.FastControllers.Mcp/bin",
             testOutput.Parent!.Name, testOutput.Name, "SELVILOR.FastControllers.Mcp.dll");
         var transport = new StdioClientTransport(new StdioClientTransportOptions { Command = "dotnet", Arguments = [server] });
         await using var client = await McpClient.CreateAsync(transport);
