@@ -135,8 +135,7 @@ public abstract class FastController<TRequest, TResponse> : IEndpoint, IEndpoint
     {
         Configure();
         var route = BuildRoute();
-        var isNoRequestEndpoint = IsNoRequestEndpoint();
-        RouteHandlerBuilder builder = isNoRequestEndpoint
+        RouteHandlerBuilder builder = IsNoRequestEndpoint()
             ? MapWithoutRequest(app, route)
             : MapWithRequest(app, route);
 
@@ -579,12 +578,12 @@ public abstract class FastController<TRequest, TResponse> : IEndpoint, IEndpoint
     /// </summary>
     private static TValue ShapeResponse<TValue>(object? request, TValue response)
     {
-        if (request is not IHasFields fieldsArg)
+        if (request is not IHasFields fieldsRequest)
         {
             return response;
         }
 
-        return FieldProjector.Project(response, fieldsArg.Fields);
+        return FieldProjector.Project(response, fieldsRequest.Fields);
     }
 
     /// <summary>
@@ -930,9 +929,9 @@ public abstract class FastController<TRequest, TResponse> : IEndpoint, IEndpoint
         values = [];
         foreach (var name in names)
         {
-            if (httpContext.Request.Headers.TryGetValue(name, out var hv))
+            if (httpContext.Request.Headers.TryGetValue(name, out var headerValues))
             {
-                values = NormalizeValues(hv);
+                values = NormalizeValues(headerValues);
                 if (values.Length > 0)
                 {
                     return true;
@@ -954,18 +953,18 @@ public abstract class FastController<TRequest, TResponse> : IEndpoint, IEndpoint
         var query = httpContext.Request.Query;
         foreach (var name in names)
         {
-            if (query.TryGetValue(name, out var qv))
+            if (query.TryGetValue(name, out var queryValues))
             {
-                values = NormalizeValues(qv);
+                values = NormalizeValues(queryValues);
                 if (values.Length > 0)
                 {
                     return true;
                 }
             }
 
-            if (query.TryGetValue(name + "[]", out qv))
+            if (query.TryGetValue(name + "[]", out queryValues))
             {
-                values = NormalizeValues(qv);
+                values = NormalizeValues(queryValues);
                 if (values.Length > 0)
                 {
                     return true;
@@ -1242,16 +1241,16 @@ public abstract class FastController<TRequest, TResponse> : IEndpoint, IEndpoint
             return Expression.Lambda<Func<TRequest>>(Expression.New(parameterless)).Compile();
         }
 
-        var longestConstructor = requestType.GetConstructors(BindingFlags.Public | BindingFlags.Instance)
+        var shortestConstructor = requestType.GetConstructors(BindingFlags.Public | BindingFlags.Instance)
             .OrderBy(constructor => constructor.GetParameters().Length)
             .FirstOrDefault(constructor => constructor.GetParameters().All(parameter => parameter.HasDefaultValue));
 
-        if (longestConstructor is not null)
+        if (shortestConstructor is not null)
         {
-            var defaultArguments = longestConstructor.GetParameters()
+            var defaultArguments = shortestConstructor.GetParameters()
                 .Select(parameter => Expression.Constant(parameter.DefaultValue, parameter.ParameterType))
                 .ToArray();
-            return Expression.Lambda<Func<TRequest>>(Expression.New(longestConstructor, defaultArguments)).Compile();
+            return Expression.Lambda<Func<TRequest>>(Expression.New(shortestConstructor, defaultArguments)).Compile();
         }
 
         return () =>
@@ -1340,9 +1339,9 @@ public abstract class FastController<TRequest, TResponse> : IEndpoint, IEndpoint
             var anyOfRequirementSets = _anyOfInlinePolicies
                 .Select(configure =>
                 {
-                    var compiled = new AuthorizationPolicyBuilder();
-                    configure(compiled);
-                    return (IReadOnlyList<IAuthorizationRequirement>)compiled.Requirements.ToArray();
+                    var policyBuilder = new AuthorizationPolicyBuilder();
+                    configure(policyBuilder);
+                    return (IReadOnlyList<IAuthorizationRequirement>)policyBuilder.Requirements.ToArray();
                 })
                 .ToArray();
 
