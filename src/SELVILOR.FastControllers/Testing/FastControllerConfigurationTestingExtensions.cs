@@ -1,6 +1,7 @@
 using System.Linq;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Metadata;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
@@ -57,7 +58,7 @@ public static class FastControllerConfigurationTestingExtensions
         var summaryMetadata = routeEndpoint.Metadata.GetMetadata<IEndpointSummaryMetadata>();
         var descriptionMetadata = routeEndpoint.Metadata.GetMetadata<IEndpointDescriptionMetadata>();
         var allowAnonymousMetadata = routeEndpoint.Metadata.GetMetadata<IAllowAnonymous>();
-        var producedProblemMetadata = routeEndpoint.Metadata
+        var producedResponses = routeEndpoint.Metadata
             .GetOrderedMetadata<IProducesResponseTypeMetadata>()
             .Select(metadata =>
             {
@@ -66,7 +67,7 @@ public static class FastControllerConfigurationTestingExtensions
                 // therefore always counts as a problem too, and ShouldProduceProblem matches it as
                 // well.
                 var isValidationProblem = responseType is not null &&
-                    typeof(Microsoft.AspNetCore.Http.HttpValidationProblemDetails).IsAssignableFrom(responseType);
+                    typeof(HttpValidationProblemDetails).IsAssignableFrom(responseType);
                 var isProblem = isValidationProblem ||
                     (responseType is not null && typeof(ProblemDetails).IsAssignableFrom(responseType));
 
@@ -122,7 +123,7 @@ public static class FastControllerConfigurationTestingExtensions
             anyOfInlineAlternatives,
             summaryMetadata?.Summary,
             descriptionMetadata?.Description,
-            producedProblemMetadata);
+            producedResponses);
     }
 
     public static FastControllerRouteDefinition ShouldUseVerb(
@@ -403,7 +404,7 @@ public static class FastControllerConfigurationTestingExtensions
     /// </summary>
     public static FastControllerRouteDefinition ShouldProduceValidationProblem(
         this FastControllerRouteDefinition definition,
-        int statusCode = 400)
+        int statusCode = StatusCodes.Status400BadRequest)
     {
         var matchingValidationProblem = (definition.ProducedResponses ?? [])
             .Any(response => response.StatusCode == statusCode && response.IsValidationProblem);

@@ -1,4 +1,5 @@
 using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
 using System.Text;
 using Microsoft.IdentityModel.Tokens;
 
@@ -39,18 +40,15 @@ public static class JwtBearer
 
         // The list is copied so that adding roles and values does not change the caller's Claims
         // collection.
-        var claims = new List<System.Security.Claims.Claim>(options.User.Claims);
+        var claims = new List<Claim>(options.User.Claims);
 
-        // This is the standard role claim type, so tokens read back by the handler map these
-        // claims to ClaimTypes.Role and IsInRole checks succeed.
-        var roleClaimType =
-            "http://schemas.microsoft.com/ws/2008/06/identity/claims/role";
-
+        // ClaimTypes.Role is the standard role claim type, so tokens read back by the handler
+        // keep it and IsInRole checks succeed.
         foreach (var role in options.User.Roles)
         {
             claims.Add(
-                new System.Security.Claims.Claim(
-                    roleClaimType,
+                new Claim(
+                    ClaimTypes.Role,
                     role));
         }
 
@@ -64,7 +62,7 @@ public static class JwtBearer
             }
 
             claims.Add(
-                new System.Security.Claims.Claim(
+                new Claim(
                     pair.Key,
                     pair.Value));
         }
